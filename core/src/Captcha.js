@@ -3,7 +3,9 @@
 (function () {
     // Lays the icons beside the image, and keeps the audio placeholder out of sight.
     var style = document.createElement("style");
-    style.innerHTML = ".LBD_CaptchaDiv > div { float: left; } .LBD_CaptchaIconsDiv a { display: inline-block; margin: 0 0 3px 3px; } .LBD_Placeholder { display: none; }";
+    style.innerHTML = ".LBD_CaptchaDiv { display: flow-root; } .LBD_CaptchaDiv > div { float: left; } " +
+        ".LBD_CaptchaIconsDiv a { display: inline-block; margin: 0 0 3px 3px; } .LBD_CaptchaIconsDiv img { display: block; } " +
+        ".LBD_Placeholder { display: none; }";
     document.getElementsByTagName("head")[0].appendChild(style);
 })();
 
@@ -11,12 +13,21 @@ function Captcha(settings) {
     this.Settings = settings;
     // Whether a click on the help link opens the help page; a page may set it to false.
     this.FollowHelpLink = true;
-    var input = this.Input();
-    if (input && settings.autoFocus) {
-        input.focus();
+    var captcha = this;
+    // The input field may come after the captcha in the page, so it is set up once all is read.
+    function setUpInput() {
+        var input = captcha.Input();
+        if (input && settings.autoFocus) {
+            input.focus();
+        }
+        if (input && settings.autoUppercase) {
+            input.addEventListener("input", function () { input.value = input.value.toUpperCase(); });
+        }
     }
-    if (input && settings.autoUppercase) {
-        input.addEventListener("input", function () { input.value = input.value.toUpperCase(); });
+    if (document.readyState === "loading") {
+        document.addEventListener("DOMContentLoaded", setUpInput);
+    } else {
+        setUpInput();
     }
 }
 

@@ -166,23 +166,27 @@ namespace BotDetect.Web {
         /// </summary>
         private static byte[] Speak(CaptchaControl captcha, string code) {
             captcha.Raise(new GeneratingCaptchaSoundEventArgs { Code = code });
-            ProcessStartInfo speech = new ProcessStartInfo("espeak-ng", string.Format(CultureInfo.InvariantCulture,
-                "-m --stdin --stdout -v {0} -s {1} -p {2}",
-                captcha.Locale.ToLowerInvariant(), (captcha.SoundStyle == SoundStyle.Slow) ? 90 : 140, new Random().Next(30, 70)));
-            speech.UseShellExecute = false;
-            speech.RedirectStandardInput = true;
-            speech.RedirectStandardOutput = true;
-            using (Process process = Process.Start(speech))
-            using (MemoryStream sound = new MemoryStream()) {
-                process.StandardInput.Write("<say-as interpret-as=\"characters\">" + SecurityElement.Escape(code) + "</say-as>");
-                process.StandardInput.Close();
-                process.StandardOutput.BaseStream.CopyTo(sound);
-                process.WaitForExit();
-                if (process.ExitCode != 0) {
-                    throw new InvalidOperationException("espeak-ng exited with code " + process.ExitCode);
+            // Written to a file, so that espeak-ng gives the WAV header its real sizes
+            string file = Path.GetTempFileName();
+            try {
+                ProcessStartInfo speech = new ProcessStartInfo("espeak-ng", string.Format(CultureInfo.InvariantCulture,
+                    "-m --stdin -w \"{0}\" -v {1} -s {2} -p {3}", file,
+                    captcha.Locale.ToLowerInvariant(), (captcha.SoundStyle == SoundStyle.Slow) ? 90 : 140, new Random().Next(30, 70)));
+                speech.UseShellExecute = false;
+                speech.RedirectStandardInput = true;
+                using (Process process = Process.Start(speech)) {
+                    process.StandardInput.Write("<say-as interpret-as=\"characters\">" + SecurityElement.Escape(code) + "</say-as>");
+                    process.StandardInput.Close();
+                    process.WaitForExit();
+                    if (process.ExitCode != 0) {
+                        throw new InvalidOperationException("espeak-ng exited with code " + process.ExitCode);
+                    }
                 }
-                captcha.Raise(new GeneratedCaptchaSoundEventArgs { Code = code, Sound = sound.ToArray() });
-                return sound.ToArray();
+                byte[] sound = File.ReadAllBytes(file);
+                captcha.Raise(new GeneratedCaptchaSoundEventArgs { Code = code, Sound = sound });
+                return sound;
+            } finally {
+                File.Delete(file);
             }
         }
 
