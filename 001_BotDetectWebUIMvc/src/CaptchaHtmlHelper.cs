@@ -294,12 +294,12 @@ namespace BotDetect.Web.UI.Mvc
                     else
                     {
                         // When sound is enabled but unavailable, a disabled link shows the tooltip
-                        // text in red. Here {0} is the icon URL, used for the image src while the
-                        // ids are built from it too.
+                        // text in red.
                         writer.AppendFormat(
-                            "   --><a target=\"_blank\" class=\"LBD_DisabledLink\" id=\"{0}_SoundLink\" href=\"#\" onclick=\"this.blur();\"><img class=\"LBD_SoundIcon\" id=\"{0}_SoundIcon\" src=\"{0}\" alt=\"\" /><span style=\"color:red !important;\">{1}</span></a><!--",
-                            captchaControl.SoundIconUrl,
-                            captchaControl.SoundIconTooltip
+                            "   --><a target=\"_blank\" class=\"LBD_DisabledLink\" id=\"{0}_SoundLink\" href=\"#\" onclick=\"this.blur();\"><img class=\"LBD_SoundIcon\" id=\"{0}_SoundIcon\" src=\"{2}\" alt=\"\" /><span style=\"color:red !important;\">{1}</span></a><!--",
+                            captchaControl.CaptchaId,
+                            captchaControl.SoundIconTooltip,
+                            captchaControl.SoundIconUrl
                             );
                         writer.AppendLine();
                     }
