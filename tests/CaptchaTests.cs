@@ -87,6 +87,8 @@ public class CaptchaTests {
         Assert.Equal(true, post.RouteData.Values["BotDetectCaptchaValid"]);
         Assert.True(post.Controller.ViewData.ModelState.IsValid);
         Assert.True(MvcCaptcha.IsCaptchaSolved("ExampleCaptcha"));
+        // Once solved, a post passes without its input being read
+        Assert.Equal(true, Post(captcha, "wrong").ActionParameters["captchaValid"]);
         MvcCaptcha.ResetCaptcha("ExampleCaptcha");
         Assert.False(MvcCaptcha.IsCaptchaSolved("ExampleCaptcha"));
     }
