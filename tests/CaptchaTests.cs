@@ -65,8 +65,8 @@ public class CaptchaTests {
         string markup = user.Render(captcha);
         Assert.Contains("style=\"width:250px; height:38px;\"><img class=\"LBD_CaptchaImage\"", markup);
         Assert.Contains("title=\"What is a CAPTCHA?\" tabindex=\"5\"", markup);
-        Assert.Contains("tabindex=\"7\" onclick=\"TextLinkCaptcha.ReloadImage()", markup);
-        Assert.Contains("tabindex=\"9\" onclick=\"TextLinkCaptcha.PlaySound()", markup);
+        Assert.Contains("tabindex=\"6\" onclick=\"TextLinkCaptcha.ReloadImage()", markup);
+        Assert.Contains("tabindex=\"7\" onclick=\"TextLinkCaptcha.PlaySound()", markup);
         // The image the handler draws leaves the room too
         Assert.Equal(38, Image.FromStream(user.Get(captcha.CaptchaControl.CaptchaImageUrl).Body).Height);
     }

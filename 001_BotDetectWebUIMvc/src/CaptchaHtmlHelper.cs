@@ -147,8 +147,7 @@ namespace BotDetect.Web.UI.Mvc
             // The captcha image is wrapped inside a help link anchor
             if (captchaControl.IsTabIndexSet)
             {
-                // The post-increment compares the old value: -1 becomes 0, any other value n
-                // becomes n + 2. For example, 5 becomes 7 and -1 becomes 0.
+                // The next link takes the following tab index; -1 stays -1.
                 writer.AppendFormat(
                     "   --><a target=\"_blank\" href=\"{3}\" title=\"{6}\" tabindex=\"{5}\" onclick=\"{4}.OnHelpLinkClick(); return {4}.FollowHelpLink;\"><img class=\"LBD_CaptchaImage\" id=\"{0}\" src=\"{1}\" alt=\"{2}\" /></a><!--",
                     captchaControl.ImageClientId,
@@ -159,8 +158,8 @@ namespace BotDetect.Web.UI.Mvc
                     captchaControl.TabIndex,
                     captchaControl.HelpLinkText
                     );
-                // Increment the tab index, and once more unless it was -1.
-                if (captchaControl.TabIndex++ != -1) captchaControl.TabIndex += 1;
+                // Advance the tab index by one, unless it is -1.
+                if (captchaControl.TabIndex != -1) captchaControl.TabIndex += 1;
             }
             else
             {
@@ -205,8 +204,8 @@ namespace BotDetect.Web.UI.Mvc
                     captchaControl.HelpLinkFontSize,
                     captchaControl.TabIndex
                     );
-                // Increment the tab index, and once more unless it was -1.
-                if (captchaControl.TabIndex++ != -1) captchaControl.TabIndex += 1;
+                // Advance the tab index by one, unless it is -1.
+                if (captchaControl.TabIndex != -1) captchaControl.TabIndex += 1;
             }
             else
             {
@@ -247,8 +246,8 @@ namespace BotDetect.Web.UI.Mvc
                             captchaControl.ReloadIconTooltip,
                             captchaControl.TabIndex
                             );
-                        // Increment the tab index, and once more unless it was -1.
-                        if (captchaControl.TabIndex++ != -1) captchaControl.TabIndex += 1;
+                        // Advance the tab index by one, unless it is -1.
+                        if (captchaControl.TabIndex != -1) captchaControl.TabIndex += 1;
                     }
                     else
                     {
